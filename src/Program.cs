@@ -522,7 +522,7 @@ public static class Program
 
 [Guid(ClassId)]
 [ComVisible(true)]
-public sealed class WidgetProvider : Microsoft.Windows.Widgets.Providers.IWidgetProvider
+public sealed class EarlierWidgetProvider : Microsoft.Windows.Widgets.Providers.IWidgetProvider
 {
     internal const string ClassId = "5E3B6C2A-8F14-4D7B-9A61-2C0F4B7D9E35";
     private const string Medium = "WonBackAndToday";

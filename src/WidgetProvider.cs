@@ -149,6 +149,8 @@ namespace TheLongView.Helper
                                "supporting", "todayCount", "todayState",
                                "spoken", "asOf", "asOfText", "todayLabel", "updatedAt" };
             string[] values = new string[names.Length];
+            // Every value starts empty, so a missing or malformed file leaves no value null.
+            Array.Fill(values, string.Empty);
             bool? rtl = null;
             try
             {
