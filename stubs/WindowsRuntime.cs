@@ -6,13 +6,7 @@
 
 namespace Windows.Foundation
 {
-    public readonly struct Rect(double x, double y, double width, double height)
-    {
-        public double X { get; } = x;
-        public double Y { get; } = y;
-        public double Width { get; } = width;
-        public double Height { get; } = height;
-    }
+    public readonly record struct Rect(double X, double Y, double Width, double Height);
 }
 
 namespace Windows.Data.Xml.Dom

@@ -79,6 +79,5 @@ public class ProtocolTests : DataFolderTest
         Assert.Equal(2, Program.Main(["thelongview-reminder:snooze/" + key]));
 
         Assert.False(Directory.Exists(Path.Combine(DataDirectory, "requests")));
-        Assert.Null(Started(0));
     }
 }

@@ -13,14 +13,16 @@ public class WidgetTests : DataFolderTest
 
     private static JsonElement DataOf(string update) => JsonDocument.Parse(update[(update.IndexOf("\ndata: ") + 7)..]).RootElement;
 
+    private void Write(string file)
+    {
+        Directory.CreateDirectory(DataDirectory);
+        File.WriteAllText(Path.Combine(DataDirectory, "widget.json"), file);
+    }
+
     /// <summary>The data a small widget gets when widget.json holds the file, or when there is none.</summary>
     private JsonElement Data(string? file)
     {
-        if (file is not null)
-        {
-            Directory.CreateDirectory(DataDirectory);
-            File.WriteAllText(Path.Combine(DataDirectory, "widget.json"), file);
-        }
+        if (file is not null) Write(file);
         return DataOf(Update("WonBack"));
     }
 
@@ -29,9 +31,7 @@ public class WidgetTests : DataFolderTest
     [Fact]
     public void TheMediumDefinitionGetsTheMediumCardAndAnyOtherTheSmallOne()
     {
-        Directory.CreateDirectory(DataDirectory);
-        File.WriteAllText(Path.Combine(DataDirectory, "widget.json"),
-            $$"""{"state":"ready","label":"Won back","heroValue":"3.5","updatedAt":"{{Ago(0)}}","rtl":false}""");
+        Write($$"""{"state":"ready","label":"Won back","heroValue":"3.5","updatedAt":"{{Ago(0)}}","rtl":false}""");
 
         var medium = Update("WonBackAndToday");
         var small = Update("WonBack");
