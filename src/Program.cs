@@ -277,6 +277,11 @@ public static class Program
         try
         {
             // The downloaded installer has to be the vendor's own executable before it is allowed to run at all.
+            // Its signature has to match its contents and chain to a trusted root, and name the vendor.
+            if (!IsSignatureTrusted(installer))
+            {
+                throw new InvalidOperationException("the Windows App Runtime installer's signature is not valid or not trusted");
+            }
             var signed = X509Certificate.CreateFromSignedFile(installer);
             // CreateFromSignedFile throws when the file has no signature, and that also ends the
             // install.
@@ -298,6 +303,59 @@ public static class Program
             // The installer is deleted whether it succeeded, failed the signature check or exited
             // non-zero.
             File.Delete(installer);
+        }
+    }
+
+    // The Authenticode policy for a signed file.
+    private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+    private const uint WTD_UI_NONE = 2;
+    private const uint WTD_CHOICE_FILE = 1;
+
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WINTRUST_DATA data);
+
+    private struct WINTRUST_FILE_INFO { public uint cbStruct; public IntPtr pcwszFilePath, hFile, pgKnownSubject; }
+
+    private struct WINTRUST_DATA
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData, pSIPClientData;
+        public uint dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+        public IntPtr pFile;
+        public uint dwStateAction;
+        public IntPtr hWVTStateData, pwszURLReference;
+        public uint dwProvFlags, dwUIContext;
+        public IntPtr pSignatureSettings;
+    }
+
+    // WinVerifyTrust returns 0 only when the file's signature matches its contents and its
+    // certificate chains to a trusted root. A state action of 0 leaves no state to close.
+    private static bool IsSignatureTrusted(string file)
+    {
+        var path = Marshal.StringToHGlobalUni(file);
+        var info = GCHandle.Alloc(new WINTRUST_FILE_INFO
+        {
+            cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(),
+            pcwszFilePath = path,
+            hFile = IntPtr.Zero,
+            pgKnownSubject = IntPtr.Zero,
+        }, GCHandleType.Pinned);
+        try
+        {
+            var data = new WINTRUST_DATA
+            {
+                cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
+                dwUIChoice = WTD_UI_NONE,
+                dwUnionChoice = WTD_CHOICE_FILE,
+                pFile = info.AddrOfPinnedObject(),
+            };
+            var action = WINTRUST_ACTION_GENERIC_VERIFY_V2;
+            return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+        }
+        finally
+        {
+            info.Free();
+            Marshal.FreeHGlobal(path);
         }
     }
 
@@ -346,10 +404,12 @@ public static class Program
             // Read the error stream before waiting, so a full pipe cannot hold up the exit.
             var error = removal.StandardError.ReadToEnd().Trim();
             // The 60-second limit covers a removal that keeps running after its stream closes;
-            // killing the tree lets ExitCode be read afterwards.
+            // the tree is killed and waited for, since Kill returns before it exits, so ExitCode
+            // can be read afterwards.
             if (!removal.WaitForExit(60_000))
             {
                 removal.Kill(true);
+                removal.WaitForExit();
             }
             Log($"unregister: identity package, powershell exited {removal.ExitCode}{(error.Length == 0 ? "" : ", " + error)}");
         }
@@ -367,8 +427,9 @@ public static class Program
             {
                 try
                 {
-                    // OpenSubKey returns null when the key is absent.
-                    var hadProtocol = root.OpenSubKey(Scheme) is not null;
+                    // OpenSubKey returns null when the key is absent; an opened key is closed at once.
+                    bool hadProtocol;
+                    using (var protocol = root.OpenSubKey(Scheme)) hadProtocol = protocol is not null;
                     root.DeleteSubKeyTree(Scheme, throwOnMissingSubKey: false);
                     root.DeleteSubKeyTree(@"AppUserModelId\" + Aumid, throwOnMissingSubKey: false);
                     // Checked before and after, so the log tells which keys were actually removed.
@@ -629,6 +690,8 @@ public sealed class EarlierWidgetProvider : Microsoft.Windows.Widgets.Providers.
         string[] keys = ["state", "title", "message", "label", "heroValue", "heroUnit",
             "supporting", "todayCount", "todayState", "spoken", "asOf", "updatedAt"];
         var values = new string[keys.Length];
+        // Every value starts empty, so a missing or unparsable file leaves no value null.
+        Array.Fill(values, string.Empty);
         try
         {
             var path = Path.Combine(Program.DataDirectory, "widget.json");

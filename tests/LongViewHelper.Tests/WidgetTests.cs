@@ -65,6 +65,14 @@ public class WidgetTests : DataFolderTest
     }
 
     [Fact]
+    public void TheEarlierProviderAlsoAsksToOpenTheAppWithoutAFile()
+    {
+        var update = Output(() => new EarlierWidgetProvider().CreateWidget(new WidgetContext("7", "WonBack")));
+
+        Assert.Equal("Almost there", DataOf(update).GetProperty("title").GetString());
+    }
+
+    [Fact]
     public void ValuesAreStringsWithFallbacksAndEscapedControlCharacters()
     {
         var data = Data("""{"state":"setup","todayCount":2,"asOf":"9:40","supporting":"a \"b\" \\ c\nd\te\u0001"}""");
