@@ -306,8 +306,6 @@ public static class Program
         }
     }
 
-    // The Authenticode policy for a signed file.
-    private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
     private const uint WTD_UI_NONE = 2;
     private const uint WTD_CHOICE_FILE = 1;
 
@@ -349,7 +347,8 @@ public static class Program
                 dwUnionChoice = WTD_CHOICE_FILE,
                 pFile = info.AddrOfPinnedObject(),
             };
-            var action = WINTRUST_ACTION_GENERIC_VERIFY_V2;
+            // WINTRUST_ACTION_GENERIC_VERIFY_V2, the Authenticode policy for a signed file.
+            var action = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
             return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
         }
         finally
