@@ -10,8 +10,6 @@ using Windows.Data.Xml.Dom;
 using Windows.Management.Deployment;
 using Windows.UI.Notifications;
 using Microsoft.Win32;
-using ToastNotificationManager = Windows.UI.Notifications.ToastNotificationManager;
-using PackageManager = Windows.Management.Deployment.PackageManager;
 
 namespace TheLongView.Helper;
 

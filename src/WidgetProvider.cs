@@ -88,7 +88,7 @@ namespace TheLongView.Helper
             "  ]\r\n}";
 
         // Definition id of the medium widget; every other definition gets the small card.
-        private const string Medium = "WonBack" + "AndToday";
+        private const string Medium = "WonBackAndToday";
 
         /// <summary>
         /// No per-widget state is kept: every callback pushes the full template and current data
